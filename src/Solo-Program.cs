@@ -352,7 +352,8 @@ internal static class SoloDesktop
                     {
                         // Only a live uploader in this Windows session counts. Processes that
                         // cannot be inspected throw and are ignored.
-                        if (!process.HasExited &&
+                        // The standalone hub asks too, and must not count itself.
+                        if (!process.HasExited && process.Id != Process.GetCurrentProcess().Id &&
                             process.SessionId == Process.GetCurrentProcess().SessionId)
                             return true;
                     }
