@@ -320,7 +320,7 @@ internal class SettingsDialog : Form
     AddLabel("CONNECTION SETTINGS", 24, 20, 570, 30, Color.FromArgb(255, 138, 31));
     url.Text = settings.Url; key.Text = settings.ApiKey;
     AddLabel("Local atlas and uploader run together on this PC.", 24, 64, 572, 28, ForeColor);
-    Button("EDFA account and community sharing", 24, 110, 420, delegate { Process.Start(SoloDesktop.Origin + "#setup"); });
+    Button("EDFA account and community sharing", 24, 110, 420, delegate { SoloDesktop.OpenPage(SoloDesktop.Origin + "#setup"); });
     AddLabel("Journal folder (blank uses the default Saved Games folder)", 24, 212, 572, 24, ForeColor);
     Field(folder, 24, 240, 468); folder.Text = settings.JournalPath;
     Button("Browse", 504, 238, 92, delegate { using (FolderBrowserDialog dialog = new FolderBrowserDialog {

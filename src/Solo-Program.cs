@@ -170,7 +170,7 @@ internal static class Solo
                     // A second launch reveals the browser and hub Solo already
                     // owns, instead of bouncing off an error dialog.
                     SoloDesktop.Reveal();
-                    Process.Start(origin + "#overview");
+                    SoloDesktop.OpenPage(origin + "#overview");
                     return 0;
                 }
 
@@ -264,7 +264,7 @@ internal static class Solo
                         // "--tray" starts without opening the browser overview.
                         if (Array.IndexOf(args, "--tray") < 0)
                         {
-                            Process.Start(origin + "#overview");
+                            SoloDesktop.OpenPage(origin + "#overview");
                         }
 
                         var uploaderArgs = new System.Collections.Generic.List<string> {
@@ -402,6 +402,14 @@ internal static class SoloDesktop
     }
 
     internal static bool Ready { get { return Current != null; } }
+
+    // Mono's shell execute does not hand a URL to the desktop's opener, so there the opener
+    // (xdg-open) is started with it.
+    internal static void OpenPage(string url)
+    {
+        if (Type.GetType("Mono.Runtime") == null) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        else Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+    }
 
     private static Config Read()
     {

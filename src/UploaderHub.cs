@@ -375,7 +375,7 @@ internal class UploaderHub : Form {
         try {
             UploaderSettings settings = UploaderSettings.Load(config, null);
             string page = WebAppPage(settings.Url, connectedPage);
-            Process.Start(new ProcessStartInfo(page) { UseShellExecute = true });
+            SoloDesktop.OpenPage(page);
         } catch { AddActivity("attention", "Could not open your browser. Check the server address in Settings, or open Field Atlas manually."); tray.ShowBalloonTip(4000, "Field Atlas", "Could not open the web app. Check the server address in Settings, or open Field Atlas manually.", ToolTipIcon.Warning); }
     }
 
