@@ -113,10 +113,10 @@ sealed class OverlayHotkeys : NativeWindow, IDisposable
     /// <summary>
     /// Hotkey ids are the index plus one. Only registrations that succeed are recorded, so Dispose
     /// unregisters just those.
-    /// Mono's X11 driver has no message-only windows (parent -3), so there the window is a hidden
-    /// top-level one.
+    /// Mono's X11 driver has no message-only windows (parent -3) and no system-wide hotkeys, so
+    /// there no window is made and none registers.
     /// </summary>
-    internal OverlayHotkeys(Action<int> callback) { action = callback; CreateHandle(new CreateParams { Caption = "Field Atlas overlay shortcuts", Parent = Type.GetType("Mono.Runtime") == null ? new IntPtr(-3) : IntPtr.Zero }); int[] keys = { 79, 80, 68, 78, 71 }; for (int i = 0; i < keys.Length; i++) if (RegisterHotKey(Handle, i + 1, 0x4003, (uint)keys[i])) registered.Add(i + 1); }
+    internal OverlayHotkeys(Action<int> callback) { action = callback; if (Type.GetType("Mono.Runtime") != null) return; CreateHandle(new CreateParams { Caption = "Field Atlas overlay shortcuts", Parent = new IntPtr(-3) }); int[] keys = { 79, 80, 68, 78, 71 }; for (int i = 0; i < keys.Length; i++) if (RegisterHotKey(Handle, i + 1, 0x4003, (uint)keys[i])) registered.Add(i + 1); }
     /// <summary>
     /// The callback receives the hotkey id from WParam, and the message is still passed on to the
     /// base handler.
