@@ -121,7 +121,7 @@ internal static class SurfaceMath
                 // circle, so the point adds nothing.
                 if (squared >= 0) required = System.Math.Max(required, along + System.Math.Sqrt(squared));
             }
-            if (required < 0 || required >= best) continue;
+            if (required < 0 || required + 2 >= best) continue;
             // A 2 m margin absorbs the flat-plane approximation; each candidate is then checked
             // again on the sphere before it is accepted.
             required += 2;
