@@ -91,6 +91,7 @@ internal sealed class ExplorerFeed : IDisposable
                             if (Events.Contains(OverlayJson.Str(row, "event"))) lines.Append(text).Append('\n');
                         }
                         catch (ArgumentException) { }
+                        catch (InvalidOperationException) { }
                     }
                 }
                 if (lines.Length > 0)

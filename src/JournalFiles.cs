@@ -69,13 +69,15 @@ internal static class JournalFiles
                         try
                         {
                             // A line that fails to parse, including one cut off at the 64 KiB
-                            // boundary, throws ArgumentException and is skipped.
+                            // boundary, throws ArgumentException (InvalidOperationException under
+                            // Mono) and is skipped.
                             var row = OverlayJson.Obj(OverlayJson.New().DeserializeObject(line.TrimStart('\uFEFF')));
                             string kind = OverlayJson.Str(row, "event");
                             if (kind == "Commander" || kind == "LoadGame")
                                 return OverlayJson.Str(row, "Name", OverlayJson.Str(row, "Commander"));
                         }
                         catch (ArgumentException) { }
+                        catch (InvalidOperationException) { }
                     }
                 }
             }
@@ -108,8 +110,8 @@ internal static class JournalFiles
                     }
                     string last = text.Split('\n').LastOrDefault(s => !string.IsNullOrWhiteSpace(s));
                     if (last == null) return false;
-                    // A truncated or non-JSON last line throws ArgumentException, which counts as
-                    // not continued.
+                    // A truncated or non-JSON last line throws ArgumentException (or, under Mono,
+                    // InvalidOperationException), which counts as not continued.
                     var row = OverlayJson.Obj(OverlayJson.New().DeserializeObject(last.TrimStart('\uFEFF')));
                     return OverlayJson.Str(row, "event") == "Continued" &&
                         OverlayJson.Num(row, "Part") == part;
@@ -118,6 +120,7 @@ internal static class JournalFiles
         }
         catch (IOException) { return false; }
         catch (ArgumentException) { return false; }
+        catch (InvalidOperationException) { return false; }
     }
 
     /// <summary>
