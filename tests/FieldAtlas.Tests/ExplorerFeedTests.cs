@@ -7,32 +7,8 @@ using System.Threading;
 using Xunit;
 
 // U2: one live pass (--live-once) and the ExplorerFeed cursor rules; S10: the Solo cloud feed.
-public class ExplorerFeedTests : IDisposable
+public class ExplorerFeedTests : UploaderRun
 {
-    readonly TempDir temp = new TempDir();
-    readonly Func<bool> probe = GameActivity.Probe;
-    readonly List<string> status = new List<string>();
-
-    public ExplorerFeedTests()
-    {
-        FieldAtlasUploader.ResetRun();
-        SoloDesktop.Current = null;
-        GameActivity.Probe = () => false;
-        FieldAtlasUploader.Status = (state, message) => { lock (status) status.Add(state + ": " + message); };
-    }
-
-    public void Dispose()
-    {
-        GameActivity.Probe = probe;
-        ThirdPartySync.Diagnostic = delegate { };
-        ThirdPartySync.RememberSecret = delegate { };
-        ThirdPartySync.AutomaticWorkAllowed = () => GameActivity.Running();
-        FieldAtlasUploader.Status = delegate { };
-        FieldAtlasUploader.ResetRun();
-        SoloDesktop.Current = null;
-        temp.Dispose();
-    }
-
     static string Line(string evt, string extra = "")
     {
         return "{\"timestamp\":\"2026-01-02T10:00:00Z\",\"event\":\"" + evt + "\"" + extra + "}\n";

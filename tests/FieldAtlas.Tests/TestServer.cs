@@ -195,3 +195,32 @@ public static class TestProgram
         }
     }
 }
+
+// A run of the uploader's static signals with a game that is closed: status lines are collected,
+// and everything the run sets is put back afterwards.
+public abstract class UploaderRun : IDisposable
+{
+    internal readonly TempDir temp = new TempDir();
+    readonly Func<bool> probe = GameActivity.Probe;
+    internal readonly List<string> status = new List<string>();
+
+    protected UploaderRun()
+    {
+        FieldAtlasUploader.ResetRun();
+        SoloDesktop.Current = null;
+        GameActivity.Probe = () => false;
+        FieldAtlasUploader.Status = (state, message) => { lock (status) status.Add(state + ": " + message); };
+    }
+
+    public void Dispose()
+    {
+        GameActivity.Probe = probe;
+        ThirdPartySync.Diagnostic = delegate { };
+        ThirdPartySync.RememberSecret = delegate { };
+        ThirdPartySync.AutomaticWorkAllowed = () => GameActivity.Running();
+        FieldAtlasUploader.Status = delegate { };
+        FieldAtlasUploader.ResetRun();
+        SoloDesktop.Current = null;
+        temp.Dispose();
+    }
+}

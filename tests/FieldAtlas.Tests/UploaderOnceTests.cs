@@ -6,32 +6,9 @@ using System.Text;
 using Xunit;
 
 // U1: one upload pass (--once) through FieldAtlasUploader.Execute, and the rules it rests on.
-public class UploaderOnceTests : IDisposable
+public class UploaderOnceTests : UploaderRun
 {
     internal const string Key = "fa_journal_A1b2C3d4E5f6G7h8I9j0K1l2M3n4O5p6Q7r8S9t0U1v";
-    readonly TempDir temp = new TempDir();
-    readonly Func<bool> probe = GameActivity.Probe;
-    readonly List<string> status = new List<string>();
-
-    public UploaderOnceTests()
-    {
-        FieldAtlasUploader.ResetRun();
-        SoloDesktop.Current = null;
-        GameActivity.Probe = () => false;
-        FieldAtlasUploader.Status = (state, message) => { lock (status) status.Add(state + ": " + message); };
-    }
-
-    public void Dispose()
-    {
-        GameActivity.Probe = probe;
-        ThirdPartySync.Diagnostic = delegate { };
-        ThirdPartySync.RememberSecret = delegate { };
-        ThirdPartySync.AutomaticWorkAllowed = () => GameActivity.Running();
-        FieldAtlasUploader.Status = delegate { };
-        FieldAtlasUploader.ResetRun();
-        SoloDesktop.Current = null;
-        temp.Dispose();
-    }
 
     internal static string Config(TempDir temp, string url, string key, string folder)
     {
