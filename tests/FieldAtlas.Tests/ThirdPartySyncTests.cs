@@ -312,6 +312,8 @@ public class ThirdPartySyncTests : IDisposable
         mapped = EddnEvents.Map(market, context, true, false);
         Assert.Equal("https://eddn.edcd.io/schemas/commodity/3", mapped["$schemaRef"]);
         Assert.Equal("gold", Assert.Single(Rows(DirectSyncWorker.Obj(mapped["message"])["commodities"]))["name"]);
+        var outfitting = e("'event':'Outfitting','StarSystem':'Sol','StationName':'Abraham','MarketID':5,'Items':[{'id':1,'Name':'hpt_pulselaser_fixed_small','BuyPrice':2000},{'id':2,'Name':'Int_PlanetApproachSuite','BuyPrice':0}]");
+        Assert.Equal("hpt_pulselaser_fixed_small", Assert.Single(Rows(DirectSyncWorker.Obj(EddnEvents.Map(outfitting, context, true, false)["message"])["modules"]))["Name"]);
     }
 
     [Fact]
