@@ -188,8 +188,9 @@ internal static class UploaderUpdate
             ValidateMsi(p.stage, p.version);
             // If the parent already exited, GetProcessById throws ArgumentException, which is
             // swallowed so installation goes ahead. A parent still alive after 120 seconds aborts
-            // the update instead.
-            try { using (var parent = Process.GetProcessById(p.parent)) if (!parent.WaitForExit(120000)) throw new Exception("Solo did not close; update was not installed."); } catch (ArgumentException) {}
+            // the update instead. HasExited is polled, since Mono's WaitForExit returns at once for
+            // a process that is not this one's child.
+            try { using (var parent = Process.GetProcessById(p.parent)) { for (var until = DateTime.UtcNow.AddSeconds(120); !parent.HasExited && DateTime.UtcNow < until; ) Thread.Sleep(250); if (!parent.HasExited) throw new Exception("Solo did not close; update was not installed."); } } catch (ArgumentException) {}
             using (var process = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe"), "/i " + Quote(p.stage) + " /qn /norestart /l*v " + Quote(Path.Combine(Path.GetDirectoryName(p.stage), "install.log"))) { UseShellExecute=false, CreateNoWindow=true, WindowStyle=ProcessWindowStyle.Hidden })) {
                 process.WaitForExit();
                 // Exit code 3010 is the Windows Installer code for success with a reboot needed,

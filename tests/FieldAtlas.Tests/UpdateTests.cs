@@ -48,8 +48,10 @@ public class UpdateTests : IDisposable
             var msi = Path.Combine(stage, "update.msi");
             File.WriteAllText(msi, Package);
             var plan = Path.Combine(stage, "plan.json");
+            // The closing Solo: a live process that is not the updater's child and exits a moment after it starts.
+            var parent = System.Diagnostics.Process.Start("sleep", "2");
             File.WriteAllText(plan, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new UploaderUpdate.Plan {
-                stage = msi, target = installed, version = "S-1.0.1", sha256 = Sha(File.ReadAllBytes(msi)), parent = 999999 }));
+                stage = msi, target = installed, version = "S-1.0.1", sha256 = Sha(File.ReadAllBytes(msi)), parent = parent.Id }));
             if (exe == "Field-Atlas-Solo.exe") File.AppendAllText(msi, "Extra=1\n");
 
             var result = TestProgram.Run(exe, "--apply-update \"" + plan + "\"", null, env);
@@ -59,6 +61,8 @@ public class UpdateTests : IDisposable
                 Assert.Equal(0, result.ExitCode);
                 Assert.Contains("Installation completed successfully", File.ReadAllText(Path.Combine(stage, "install.log")));
                 Assert.False(File.Exists(error));
+                // The install waited for Solo to close.
+                Assert.True(parent.HasExited);
             }
             else
             {
