@@ -155,10 +155,10 @@ internal static class Solo
             bool first;
             // Smoke test, preview and desktop each get their own mutex name and port (4338, 4349,
             // 4329). Any one of them can run beside the others, but not twice.
-            using (Mutex instance = new Mutex(true,
-                smoke ? @"Local\FieldAtlasSolo.SmokeTest" :
-                    preview ? @"Local\FieldAtlasSolo.DesktopPreview" : @"Local\FieldAtlasSolo.Desktop",
-                out first))
+            string name = smoke ? @"Local\FieldAtlasSolo.SmokeTest" :
+                    preview ? @"Local\FieldAtlasSolo.DesktopPreview" : @"Local\FieldAtlasSolo.Desktop";
+            using (Mutex instance = new Mutex(true, name, out first))
+            using (FileStream held = SoloDesktop.Hold(name, ref first))
             {
                 string port = smoke ? "4338" : preview ? "4349" : "4329";
                 string origin = "http://127.0.0.1:" + port + "/";
@@ -352,8 +352,7 @@ internal static class SoloDesktop
                     {
                         // Only a live uploader in this Windows session counts. Processes that
                         // cannot be inspected throw and are ignored.
-                        // The standalone hub asks too, and must not count itself.
-                        if (!process.HasExited && process.Id != Process.GetCurrentProcess().Id &&
+                        if (!process.HasExited &&
                             process.SessionId == Process.GetCurrentProcess().SessionId)
                             return true;
                     }
@@ -389,6 +388,7 @@ internal static class SoloDesktop
                     UploaderSettings.DefaultPath.ToUpperInvariant()));
                 id = BitConverter.ToString(value).Replace("-", "");
             }
+            Signal("Local\\FieldAtlasHubShow-" + id);
             using (var wake = EventWaitHandle.OpenExisting("Local\\FieldAtlasHubShow-" + id))
             {
                 wake.Set();
@@ -402,6 +402,31 @@ internal static class SoloDesktop
     }
 
     internal static bool Ready { get { return Current != null; } }
+
+    // Mono keeps named mutexes and events inside one process. There a file named after the
+    // object, in the temp folder, stands for it across processes: a lock on the file holds the
+    // mutex, and the file's presence sets the event.
+    static string Named(string name) { return Path.Combine(Path.GetTempPath(), Environment.UserName + "-" + name.Replace(@"Local\", "")); }
+
+    // Under Mono, an owner of the named mutex also takes its file lock, and is no owner when
+    // another process holds it. The lock lasts until the returned file is disposed.
+    internal static FileStream Hold(string name, ref bool owner)
+    {
+        if (!owner || Type.GetType("Mono.Runtime") == null) return null;
+        var file = new FileStream(Named(name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { file.Lock(0, 1); return file; }
+        catch (IOException) { file.Dispose(); owner = false; return null; }
+    }
+
+    internal static void Signal(string name) { if (Type.GetType("Mono.Runtime") != null) File.WriteAllText(Named(name), ""); }
+
+    // Whether the named event was set from another process under Mono; reading resets it.
+    internal static bool Signalled(string name)
+    {
+        if (Type.GetType("Mono.Runtime") == null || !File.Exists(Named(name))) return false;
+        File.Delete(Named(name));
+        return true;
+    }
 
     // Mono's shell execute does not hand a URL to the desktop's opener, so there the opener
     // (xdg-open) is started with it.

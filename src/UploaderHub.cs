@@ -24,7 +24,7 @@ internal class UploaderHub : Form {
     readonly List<string> activity = new List<string>();
     readonly List<string> activityModes = new List<string>();
     readonly Dictionary<string, Icon> icons = new Dictionary<string, Icon>();
-    readonly EventWaitHandle showEvent;
+    readonly EventWaitHandle showEvent; string showName;
     readonly CheckBox startup = new StartupToggle();
     readonly LinkLabel accountLink = new LinkLabel();
     readonly ToolTip tips = new ToolTip();
@@ -111,11 +111,12 @@ internal class UploaderHub : Form {
             // An abandoned mutex means the previous owner died without releasing it, and this
             // process now holds it, so it becomes the owner.
             bool owner; try { owner = mutex.WaitOne(0); } catch (AbandonedMutexException) { owner = true; }
+            FileStream held = SoloDesktop.Hold(@"Local\FieldAtlasHub-" + id, ref owner);
             // A second launch with the same settings path only signals the running hub to show
             // itself and then exits.
-            if (!owner) { show.Set(); return 0; }
+            if (!owner) { show.Set(); SoloDesktop.Signal(@"Local\FieldAtlasHubShow-" + id); return 0; }
             // The mutex is released only after the message loop and Dispose have finished.
-            try { using (UploaderHub hub = new UploaderHub(args, show)) Application.Run(hub); } finally { mutex.ReleaseMutex(); }
+            try { using (UploaderHub hub = new UploaderHub(args, show) { showName = @"Local\FieldAtlasHubShow-" + id }) Application.Run(hub); } finally { mutex.ReleaseMutex(); if (held != null) held.Dispose(); }
             return 0;
         }
     }
@@ -240,11 +241,11 @@ internal class UploaderHub : Form {
         // Animation runs only while visible, not sleeping, and with UI effects on.
         VisibleChanged += (s, e) => { if (Visible && state != "sleeping" && SystemInformation.UIEffectsEnabled) timer.Start(); else timer.Stop(); if (Visible) nextAutoUpdateRead = DateTime.MinValue; };
         lifecycle.Interval = 250; lifecycle.Tick += (s, e) => {
-            // When a conflicting uploader is detected, the hub quits before showing the message.
-            if (!quitting && SoloDesktop.UploaderConflict()) { Quit(); SoloDesktop.ConflictMessage(); return; }
+            // When a conflicting uploader is detected, Solo's hub quits before showing the message.
+            if (!quitting && SoloDesktop.Ready && SoloDesktop.UploaderConflict()) { Quit(); SoloDesktop.ConflictMessage(); return; }
             if (!quitting && !editing && !restarting) SoloDesktop.Poll(this, () => { folder = SoloDesktop.Current.folder; Restart(false); });
             UpdateTrayIcon();
-            if (showEvent != null && showEvent.WaitOne(0)) Reveal();
+            if (showEvent != null && (showEvent.WaitOne(0) || SoloDesktop.Signalled(showName))) Reveal();
             // Quit may be asked while the worker is still running. The close happens here once the
             // worker has finished.
             if (quitting && (worker == null || worker.IsCompleted)) Close();

@@ -158,7 +158,7 @@ public class GuiTests
                 Assert.Equal("sleeping", server.Requests.First(r => r.Path == "/api/journal-upload" && r.Query == "").Headers["X-Field-Atlas-Client-State"]);
                 Assert.DoesNotContain(server.Requests, r => r.Method == "POST" && r.Query.Contains("filename"));
                 // A second launch with the same settings only signals the first one, which shows itself.
-                Assert.Equal(0, UploaderHub.Launch(args));
+                Assert.Equal(0, TestProgram.Run("Field-Atlas-Uploader.exe", string.Join(" ", args.Select(a => "\"" + a + "\""))).ExitCode);
                 Until(() => On(hub, () => hub.Visible), "the hub to be revealed");
 
                 hub.Invoke((Action)(() => Find<Button>(hub, b => b.Text == "Sync now").PerformClick()));
@@ -177,6 +177,49 @@ public class GuiTests
                 FieldAtlasUploader.RequestStop();
                 if (ui.IsAlive && hub != null) try { hub.BeginInvoke((Action)(() => ClickItem(hub, "menu", "Exit Field Atlas Solo"))); } catch { }
                 ui.Join(30000);
+            }
+        }
+    }
+
+    [Fact]
+    public void AnotherUploaderProcessStopsOnlySolosHub()
+    {
+        ResetSolo();
+        GameClosed();
+        using (var dir = new TempDir())
+        using (var server = new TestServer(Atlas))
+        {
+            dir.Write("journals/Journal.2026-01-01T000000.01.log", "{\"event\":\"Fileheader\",\"part\":1}\n");
+            foreach (var name in new[] { "mine", "other" })
+                new UploaderSettings { Url = server.Url, ApiKey = Key, JournalPath = dir["journals"] }.Save(dir[name + ".json"]);
+            // The other uploader: a standalone hub of its own settings, started as users start it.
+            var other = TestProgram.Start("Field-Atlas-Uploader.exe", "--tray --settings \"" + dir["other.json"] + "\" --state-dir \"" + dir["other"] + "\"");
+            var ui = new Thread(() =>
+            {
+                OwnContinuations();
+                using (var hub = new UploaderHub(new[] { "--tray", "--settings", dir["mine.json"], "--state-dir", dir["mine"] }, null)) Application.Run(hub);
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            try
+            {
+                Until(SoloDesktop.UploaderConflict, "the other uploader");
+                ui.Start();
+                var hub = WaitForm<UploaderHub>(h => true, "the hub");
+                // The standalone hub keeps running beside it, through several lifecycle ticks.
+                Thread.Sleep(1500);
+                Assert.False((bool)typeof(UploaderHub).GetField("quitting", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hub));
+                // Solo's hub quits and says why.
+                var told = Answer<Form>(f => f.Text == "Field Atlas clients cannot run together", f => { });
+                SoloDesktop.Current = new SoloDesktop.Config();
+                Assert.Null(told());
+                Assert.True(ui.Join(30000), "Solo's hub did not quit");
+            }
+            finally
+            {
+                ResetSolo();
+                FieldAtlasUploader.RequestStop();
+                try { other.Kill(); } catch { }
+                other.Dispose();
             }
         }
     }

@@ -63,6 +63,13 @@ public class SoloTests
                 // The hub's uploader checks in with the engine, using the key and folder from the desktop config.
                 GuiTests.Until(() => Regex.IsMatch(Get("http://127.0.0.1:4349/"), "Last client check: (sleeping|active) S-1\\.0\\.0"), "the hub's check-in", 60000);
                 Assert.False(solo.HasExited);
+                // A second launch, its own process, only opens the overview again: no second engine starts.
+                File.Delete(opened);
+                Assert.Equal(0, TestProgram.Run("Field-Atlas-Solo.exe", "--desktop-preview --skip-update", env: env).ExitCode);
+                GuiTests.Until(() => File.Exists(opened), "the overview to open again");
+                Assert.Equal("http://127.0.0.1:4349/#overview", File.ReadAllText(opened).Trim());
+                Assert.Contains("\"processId\":" + engine + ",", Get("http://127.0.0.1:4349/api/solo/status"));
+                Assert.False(solo.HasExited);
             }
             finally { KillTree(solo.Id); solo.Dispose(); }
         }

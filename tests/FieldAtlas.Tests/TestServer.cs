@@ -144,7 +144,8 @@ public sealed class TempDir : IDisposable
     }
 }
 
-// Runs one of the built programs (bin/ at the repository root) under mono as a child process.
+// Runs one of the built programs (bin/ at the repository root) through its launcher, as users do,
+// as a child process.
 public static class TestProgram
 {
     /// <summary>The repository's bin/ folder, found by walking up from the test assembly.</summary>
@@ -162,12 +163,12 @@ public static class TestProgram
     public sealed class Result { public int ExitCode; public string Output = "", Error = ""; }
 
     /// <summary>
-    /// Starts "mono bin/EXE args" (EXE e.g. "Field-Atlas-Solo.exe"). Standard input
+    /// Starts "bin/NAME bin/EXE args" (EXE e.g. "Field-Atlas-Solo.exe", NAME its launcher). Standard input
     /// is left open: the caller drives and disposes the process.
     /// </summary>
     public static System.Diagnostics.Process Start(string exe, string args, IDictionary<string, string> env = null, string workingDirectory = null)
     {
-        var info = new System.Diagnostics.ProcessStartInfo("mono", "--debug \"" + System.IO.Path.Combine(Bin, exe) + "\" " + args)
+        var info = new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(Bin, System.IO.Path.GetFileNameWithoutExtension(exe)), "--debug \"" + System.IO.Path.Combine(Bin, exe) + "\" " + args)
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             WorkingDirectory = workingDirectory ?? Bin
