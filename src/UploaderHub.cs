@@ -107,16 +107,19 @@ internal class UploaderHub : Form {
         try { using (SHA256 digest = SHA256.Create()) { id = BitConverter.ToString(digest.ComputeHash(Encoding.UTF8.GetBytes(ConfigPath(args).ToUpperInvariant()))).Replace("-", ""); } }
         catch { MessageBox.Show("The settings path is invalid.", "Field Atlas"); return 1; }
         // Local\ scopes the mutex and show event to the current session.
-        using (Mutex mutex = new Mutex(false, @"Local\FieldAtlasHub-" + id)) using (EventWaitHandle show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\FieldAtlasHubShow-" + id)) {
+        string showName = @"Local\FieldAtlasHubShow-" + id;
+        using (Mutex mutex = new Mutex(false, @"Local\FieldAtlasHub-" + id)) using (EventWaitHandle show = new EventWaitHandle(false, EventResetMode.AutoReset, showName)) {
             // An abandoned mutex means the previous owner died without releasing it, and this
             // process now holds it, so it becomes the owner.
             bool owner; try { owner = mutex.WaitOne(0); } catch (AbandonedMutexException) { owner = true; }
             FileStream held = SoloDesktop.Hold(@"Local\FieldAtlasHub-" + id, ref owner);
             // A second launch with the same settings path only signals the running hub to show
             // itself and then exits.
-            if (!owner) { show.Set(); SoloDesktop.Signal(@"Local\FieldAtlasHubShow-" + id); return 0; }
+            if (!owner) { show.Set(); SoloDesktop.Signal(showName); return 0; }
+            // The show event starts unset, so under Mono a signal left from before is dropped.
+            SoloDesktop.Signalled(showName);
             // The mutex is released only after the message loop and Dispose have finished.
-            try { using (UploaderHub hub = new UploaderHub(args, show) { showName = @"Local\FieldAtlasHubShow-" + id }) Application.Run(hub); } finally { mutex.ReleaseMutex(); if (held != null) held.Dispose(); }
+            try { using (UploaderHub hub = new UploaderHub(args, show) { showName = showName }) Application.Run(hub); } finally { mutex.ReleaseMutex(); if (held != null) held.Dispose(); }
             return 0;
         }
     }
