@@ -391,6 +391,51 @@ public class GuiTests
     static Dictionary<string, object> Json(string text) { return OverlayJson.Obj(OverlayJson.New().DeserializeObject(text)); }
 
     [Fact]
+    public void OverlaysShowAndSpeakOnlyWhileTheGameIsInFront()
+    {
+        ResetSolo();
+        var error = Console.Error;
+        var spoken = new StringWriter();
+        var game = System.Diagnostics.Process.Start(Path.Combine(TestProgram.Bin, "EliteDangerous64"));
+        GameActivity.Probe = () => !game.HasExited;
+        using (var dir = new TempDir())
+            try
+            {
+                Console.SetError(TextWriter.Synchronized(spoken));
+                var journal = dir.Write("journals/Journal.2026-01-01T000000.01.log", "{\"event\":\"Fileheader\",\"part\":1}\n{\"event\":\"Commander\",\"Name\":\"Jameson\"}\n"
+                    + "{\"event\":\"Location\",\"StarSystem\":\"Sol\",\"SystemAddress\":100}\n");
+                OnUi(() =>
+                {
+                    OwnContinuations();
+                    using (var overlays = Overlays(dir))
+                    {
+                        overlays.Preferences.voice = true;
+                        Action<Func<bool>, string> pump = (condition, what) =>
+                        {
+                            // The overlays' own timer runs on this thread's messages; the game keeps its status fresh.
+                            for (var limit = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < limit; Thread.Sleep(50))
+                            {
+                                File.WriteAllText(dir["journals/Status.json"], "{\"event\":\"Status\",\"Flags\":16777240,\"Flags2\":0,\"GuiFocus\":0}");
+                                Application.DoEvents();
+                                if (condition()) return;
+                            }
+                            throw new TimeoutException("Timed out waiting for " + what);
+                        };
+                        var route = overlays.Panels["route"];
+                        pump(() => overlays.Model.Online && !overlays.JournalCatchingUp, "the journal");
+                        File.AppendAllText(journal, "{\"event\":\"FSDTarget\",\"Name\":\"Barnard's Star\",\"SystemAddress\":200,\"StarClass\":\"M\"}\n");
+                        // With the game's window in front, the route panel shows over it and the next destination is spoken.
+                        pump(() => route.Visible && spoken.ToString().Contains("speech: Next destination: Barnard's Star."), "the route panel and its cue");
+                        Assert.Equal(Screen.PrimaryScreen.Bounds, overlays.Bounds);
+                        game.Kill();
+                        pump(() => !route.Visible, "the overlays to hide");
+                    }
+                });
+            }
+            finally { Console.SetError(error); GameClosed(); try { game.Kill(); } catch { } game.Dispose(); }
+    }
+
+    [Fact]
     public void OverlaySettingsDialogSavesChangedPreferences()
     {
         ResetSolo();
