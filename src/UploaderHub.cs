@@ -429,9 +429,10 @@ internal class UploaderHub : Form {
     }
     void Quit() {
         // The worker is asked to stop. If it is still running, the lifecycle timer closes the form
-        // when it finishes.
+        // when it finishes. Under Mono the timer always closes it: a message box shown right after
+        // closing the main form there takes the loop's quit message, and the hub would never exit.
         if (quitting) return; quitting = true; state = "stopping"; detail = "Stopping uploads safely"; FieldAtlasUploader.RequestStop();
-        if (worker == null || worker.IsCompleted) Close();
+        if ((worker == null || worker.IsCompleted) && Type.GetType("Mono.Runtime") == null) Close();
     }
     /// <summary>
     /// Every entry is logged, but only online, retry, attention and pending reach the visible list.

@@ -189,7 +189,7 @@ public class GuiTests
         using (var dir = new TempDir())
         using (var server = new TestServer(Atlas))
         {
-            dir.Write("journals/Journal.2026-01-01T000000.01.log", "{\"event\":\"Fileheader\",\"part\":1}\n");
+            // With no journal folder the hub's worker has already stopped when the other uploader is seen.
             foreach (var name in new[] { "mine", "other" })
                 new UploaderSettings { Url = server.Url, ApiKey = Key, JournalPath = dir["journals"] }.Save(dir[name + ".json"]);
             // The other uploader: a standalone hub of its own settings, started as users start it.
