@@ -52,23 +52,27 @@ uint32_t GetWindowThreadProcessId(void *h, uint32_t *process)
     return pid;
 }
 
-/* The X display's screen size, through the libX11 that Mono's WinForms loads too. */
+/* The X display's screen size, read once through the libX11 that Mono's WinForms loads too. */
 int32_t GetClientRect(void *h, RECT *r)
 {
+    static int width, height;
     if (!window(h)) return 0;
-    void *x11 = dlopen("libX11.so.6", RTLD_LAZY);
-    if (!x11) return 0;
-    void *(*open)(const char *) = (void *(*)(const char *))dlsym(x11, "XOpenDisplay");
-    int (*screen)(void *) = (int (*)(void *))dlsym(x11, "XDefaultScreen");
-    int (*width)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayWidth");
-    int (*height)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayHeight");
-    int (*close)(void *) = (int (*)(void *))dlsym(x11, "XCloseDisplay");
-    void *display = open && screen && width && height && close ? open(NULL) : NULL;
-    if (!display) return 0;
+    void *x11 = width > 0 ? NULL : dlopen("libX11.so.6", RTLD_LAZY);
+    if (x11)
+    {
+        void *(*open)(const char *) = (void *(*)(const char *))dlsym(x11, "XOpenDisplay");
+        int (*screen)(void *) = (int (*)(void *))dlsym(x11, "XDefaultScreen");
+        int (*displayWidth)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayWidth");
+        int (*displayHeight)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayHeight");
+        int (*close)(void *) = (int (*)(void *))dlsym(x11, "XCloseDisplay");
+        void *display = open && screen && displayWidth && displayHeight && close ? open(NULL) : NULL;
+        if (display) { width = displayWidth(display, screen(display)); height = displayHeight(display, screen(display)); close(display); }
+        dlclose(x11);
+    }
+    if (width <= 0 || height <= 0) return 0;
     r->left = r->top = 0;
-    r->right = width(display, screen(display));
-    r->bottom = height(display, screen(display));
-    close(display);
+    r->right = width;
+    r->bottom = height;
     return 1;
 }
 
