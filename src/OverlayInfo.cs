@@ -116,7 +116,7 @@ sealed class OverlayHotkeys : NativeWindow, IDisposable
     /// Mono's X11 driver has no message-only windows (parent -3) and no system-wide hotkeys, so
     /// there no window is made and none registers.
     /// </summary>
-    internal OverlayHotkeys(Action<int> callback) { action = callback; if (Type.GetType("Mono.Runtime") != null) return; CreateHandle(new CreateParams { Caption = "Field Atlas overlay shortcuts", Parent = new IntPtr(-3) }); int[] keys = { 79, 80, 68, 78, 71 }; for (int i = 0; i < keys.Length; i++) if (RegisterHotKey(Handle, i + 1, 0x4003, (uint)keys[i])) registered.Add(i + 1); }
+    internal OverlayHotkeys(Action<int> callback) { action = callback; if (SoloDesktop.Mono) return; CreateHandle(new CreateParams { Caption = "Field Atlas overlay shortcuts", Parent = new IntPtr(-3) }); int[] keys = { 79, 80, 68, 78, 71 }; for (int i = 0; i < keys.Length; i++) if (RegisterHotKey(Handle, i + 1, 0x4003, (uint)keys[i])) registered.Add(i + 1); }
     /// <summary>
     /// The callback receives the hotkey id from WParam, and the message is still passed on to the
     /// base handler.

@@ -403,6 +403,9 @@ internal static class SoloDesktop
 
     internal static bool Ready { get { return Current != null; } }
 
+    // Whether the program runs under Mono, whose differences from Windows a few places allow for.
+    internal static readonly bool Mono = Type.GetType("Mono.Runtime") != null;
+
     // Mono keeps named mutexes and events inside one process. There a file named after the
     // object, in the temp folder, stands for it across processes: a lock on the file holds the
     // mutex, and the file's presence sets the event.
@@ -412,18 +415,18 @@ internal static class SoloDesktop
     // another process holds it. The lock lasts until the returned file is disposed.
     internal static FileStream Hold(string name, ref bool owner)
     {
-        if (!owner || Type.GetType("Mono.Runtime") == null) return null;
+        if (!owner || !Mono) return null;
         var file = new FileStream(Named(name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
         try { file.Lock(0, 1); return file; }
         catch (IOException) { file.Dispose(); owner = false; return null; }
     }
 
-    internal static void Signal(string name) { if (Type.GetType("Mono.Runtime") != null) File.WriteAllText(Named(name), ""); }
+    internal static void Signal(string name) { if (Mono) File.WriteAllText(Named(name), ""); }
 
     // Whether the named event was set from another process under Mono; reading resets it.
     internal static bool Signalled(string name)
     {
-        if (Type.GetType("Mono.Runtime") == null || !File.Exists(Named(name))) return false;
+        if (!Mono || !File.Exists(Named(name))) return false;
         File.Delete(Named(name));
         return true;
     }
@@ -432,7 +435,7 @@ internal static class SoloDesktop
     // (xdg-open) is started with it.
     internal static void OpenPage(string url)
     {
-        if (Type.GetType("Mono.Runtime") == null) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        if (!Mono) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         else Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
     }
 

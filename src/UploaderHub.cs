@@ -432,7 +432,7 @@ internal class UploaderHub : Form {
         // when it finishes. Under Mono the timer always closes it: a message box shown right after
         // closing the main form there takes the loop's quit message, and the hub would never exit.
         if (quitting) return; quitting = true; state = "stopping"; detail = "Stopping uploads safely"; FieldAtlasUploader.RequestStop();
-        if ((worker == null || worker.IsCompleted) && Type.GetType("Mono.Runtime") == null) Close();
+        if ((worker == null || worker.IsCompleted) && !SoloDesktop.Mono) Close();
     }
     /// <summary>
     /// Every entry is logged, but only online, retry, attention and pending reach the visible list.
