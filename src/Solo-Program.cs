@@ -168,7 +168,9 @@ internal static class Solo
                 {
                     if (smoke) return 1;
                     // A second launch reveals the browser and hub Solo already
-                    // owns, instead of bouncing off an error dialog.
+                    // owns, instead of bouncing off an error dialog. The hub's settings path,
+                    // and so its show event's name, comes from the same data root.
+                    SoloDesktop.DataRoot = Environment.GetEnvironmentVariable("SOLO_DATA_DIR");
                     SoloDesktop.Reveal();
                     SoloDesktop.OpenPage(origin + "#overview");
                     return 0;

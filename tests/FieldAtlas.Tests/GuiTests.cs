@@ -140,7 +140,8 @@ public class GuiTests
         using (var server = new TestServer(Atlas))
         {
             var journal = dir.Write("journals/Journal.2026-01-01T000000.01.log", "{\"event\":\"Fileheader\",\"part\":1}\n{\"event\":\"Commander\",\"Name\":\"Test\"}\n");
-            var settings = dir["settings.json"];
+            // Where Solo keeps its hub's settings under SOLO_DATA_DIR.
+            var settings = Directory.CreateDirectory(dir["solo/uploader"]).FullName + "/settings.json";
             new UploaderSettings { Url = server.Url, ApiKey = Key, JournalPath = dir["journals"] }.Save(settings);
             var args = new[] { "--tray", "--settings", settings, "--state-dir", dir["state"] };
             int exit = -1;
@@ -168,6 +169,16 @@ public class GuiTests
 
                 hub.Invoke((Action)(() => Find<Button>(hub, b => b.Text == "Hide to tray").PerformClick()));
                 Until(() => !On(hub, () => hub.Visible), "the hub to hide");
+                // A second Solo launch with that data root reveals it too, while this process holds Solo's instance lock.
+                bool first = true;
+                using (SoloDesktop.Hold(@"Local\FieldAtlasSolo.DesktopPreview", ref first))
+                {
+                    Assert.True(first);
+                    var env = new Dictionary<string, string> { { "HOME", dir.Path }, { "SOLO_DATA_DIR", dir["solo"] },
+                        { "PATH", Opener(dir["opener"], dir["opened.txt"]) + ":" + Environment.GetEnvironmentVariable("PATH") } };
+                    Assert.Equal(0, TestProgram.Run("Field-Atlas-Solo.exe", "--desktop-preview", env: env).ExitCode);
+                }
+                Until(() => On(hub, () => hub.Visible), "Solo to reveal the hub");
                 hub.Invoke((Action)(() => ClickItem(hub, "menu", "Exit Field Atlas Solo")));
                 Assert.True(ui.Join(30000), "the hub did not exit");
                 Assert.Equal(0, exit);
