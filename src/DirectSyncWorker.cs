@@ -585,7 +585,7 @@ internal sealed class DirectSyncWorker : IDisposable {
             payload = new { header = identity, events = batch.SelectMany(e => e.events).ToArray() };
             url = "https://inara.cz/inapi/v1/";
         } else {
-            var list = new List<object> { new { appName = "Field Atlas", appVersion = "S-1.0.0", isBeta = first.context.odyssey } };
+            var list = new List<object> { new { appName = "Field Atlas", appVersion = "S-1.0.0", isBeta = first.context.gameVersion.ToLowerInvariant().Contains("beta") } };
             list.AddRange(batch.Select(e => e.journal));
             payload = list; url = "https://edastro.com/api/journal";
         }

@@ -230,7 +230,7 @@ public class ThirdPartySyncTests : IDisposable
             edastro.Pump();
             Assert.Equal(new[] { "https://edastro.com/api/accepting", "https://edastro.com/api/journal" }, sent.Select(s => s[0]));
             var rows = Rows(Json.DeserializeObject(sent[1][1]));
-            Assert.Equal(new object[] { 2, "Field Atlas", true, "FSDJump", 1L }, new[] { rows.Count, rows[0]["appName"], rows[0]["isBeta"], rows[1]["event"], State(edastro, "sent")[0] });
+            Assert.Equal(new object[] { 2, "Field Atlas", false, "FSDJump", 1L }, new[] { rows.Count, rows[0]["appName"], rows[0]["isBeta"], rows[1]["event"], State(edastro, "sent")[0] });
         }
         sent.Clear();
         using (var canonn = Worker("canonn"))
