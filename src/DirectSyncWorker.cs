@@ -657,7 +657,8 @@ internal sealed class DirectSyncWorker : IDisposable {
         state.code = state.journalErrors > 0 ? "journal" : state.rejected > 0 ? "rejected" : state.queue.Count > 0 ? "waiting" : "watching";
     }
     /// <summary>
-    /// The worker thread gets up to two seconds to stop before the HTTP client is disposed.
+    /// The worker thread gets up to two seconds to stop before the HTTP client is disposed. The
+    /// token source is disposed only once the thread has stopped, as its loop still reads it.
     /// </summary>
-    public void Dispose() { cancel.Cancel(); if (thread != null) thread.Join(2000); client.Dispose(); cancel.Dispose(); }
+    public void Dispose() { cancel.Cancel(); var stopped = thread == null || thread.Join(2000); client.Dispose(); if (stopped) cancel.Dispose(); }
 }

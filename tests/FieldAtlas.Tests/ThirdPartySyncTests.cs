@@ -120,6 +120,23 @@ public class ThirdPartySyncTests : IDisposable
                     Assert.StartsWith(service + " state=off paused=False", diagnostics.Last(d => d.StartsWith(service + " ")));
             Assert.DoesNotContain(server.Requests, r => r.Method == "POST");
         }
+        // A worker disposed while its pass runs past the two seconds it is given ends that pass and
+        // stops, with no exception left unhandled on its thread (the test host only records those).
+        var unhandled = new List<object>();
+        UnhandledExceptionEventHandler record = (s, e) => { lock (unhandled) unhandled.Add(e.ExceptionObject); };
+        AppDomain.CurrentDomain.UnhandledException += record;
+        ThirdPartySync.AutomaticWorkAllowed = () => true;
+        var entered = new ManualResetEventSlim();
+        var slow = new DirectSyncWorker("edastro", temp["journals"], temp["state3/edastro.json"], CancellationToken.None,
+            (url, body) => { entered.Set(); Thread.Sleep(3000); return new DirectSyncWorker.WireResult { status = 500 }; });
+        slow.Configure("One", new ThirdPartySync.Preference { revision = "1", enabled = true, since = now.AddHours(-1).ToString("o") });
+        slow.Start();
+        entered.Wait();
+        slow.Dispose();
+        Until(() => Has("edastro state=filter"));
+        Thread.Sleep(500);
+        AppDomain.CurrentDomain.UnhandledException -= record;
+        lock (unhandled) Assert.Empty(unhandled);
     }
 
     [Fact]
