@@ -331,10 +331,11 @@ internal sealed class ExplorerOverlays : IDisposable
         var goal = Preferences.goal;
         try
         {
-            using (var response = await client.GetAsync(new Uri(origin, "/api/companion/summary?goal=" + Uri.EscapeDataString(goal))).ConfigureAwait(false))
+            // The awaits resume on the UI thread, so the model is only changed where it is read.
+            using (var response = await client.GetAsync(new Uri(origin, "/api/companion/summary?goal=" + Uri.EscapeDataString(goal))))
             {
                 if (!response.IsSuccessStatusCode) { Error = response.StatusCode == System.Net.HttpStatusCode.Unauthorized ? "Companion key rejected; check connection settings." : "Recommendations unavailable; local overlays continue."; return; }
-                var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var text = await response.Content.ReadAsStringAsync();
                 var summary = OverlayJson.Obj(OverlayJson.New().DeserializeObject(text));
                 // Responses are rejected after disposal or when the version is not 1.
                 if (disposed || (int)OverlayJson.Num(summary, "version", 0) != 1) return;
