@@ -124,8 +124,9 @@ internal sealed class ExplorerFeed : IDisposable
     public void Dispose()
     {
         cancel.Cancel();
-        if (thread != null) thread.Join(2000);
+        var stopped = thread == null || thread.Join(2000);
         client.Dispose();
-        cancel.Dispose();
+        // The token source is kept while the thread still runs, as its loop reads it.
+        if (stopped) cancel.Dispose();
     }
 }
