@@ -168,8 +168,9 @@ internal sealed class DirectSyncWorker : IDisposable {
         }
         if (storageFailed) { state.code = "storage"; Publish(); return; }
         // A change of revision or commander (compared without case) discards the whole saved
-        // state, including the queue and the file cursors.
-        if (state.revision != preference.revision || !string.Equals(state.commander, name, StringComparison.OrdinalIgnoreCase)) {
+        // state, including the queue and the file cursors. A blank name, as while the game sits at
+        // its main menu, is no change.
+        if (!string.IsNullOrWhiteSpace(name) && (state.revision != preference.revision || !string.Equals(state.commander, name, StringComparison.OrdinalIgnoreCase))) {
             state = new State { revision = preference.revision, commander = name, mappingVersion = 4 };
             Save(); }
         // A changed configuration clears the backoff so new settings are tried at once; the first

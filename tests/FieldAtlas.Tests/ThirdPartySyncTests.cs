@@ -295,6 +295,10 @@ public class ThirdPartySyncTests : IDisposable
             clock = clock.AddSeconds(31);
             worker.Pump();
             Assert.Equal(2, State(worker, "pending")[0]);
+            // A blank commander name, as at the game's main menu, keeps the queue.
+            worker.Configure("", preference);
+            worker.Pump();
+            Assert.Equal(new object[] { "credentials", 2 }, State(worker, "code", "pending"));
             worker.Configure("One", new ThirdPartySync.Preference { revision = "1", enabled = false });
             worker.Pump();
             Assert.Equal(new object[] { "off", 0 }, State(worker, "code", "pending"));
