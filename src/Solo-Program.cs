@@ -87,13 +87,13 @@ internal static class Solo
                 // The update flow passes secrets between the two processes
                 // on stdin: a command argument would be visible on the
                 // process list.
-                byte[] item = Convert.FromBase64String(Console.In.ReadToEnd().Trim());
+                byte[] input = Convert.FromBase64String(Console.In.ReadToEnd().Trim());
                 // Any "--vault-" argument other than "--vault-protect" unprotects. Input and
                 // output are base64 so binary blobs survive the text pipe.
-                byte[] done = args[0] == "--vault-protect"
-                    ? ProtectedData.Protect(item, null, DataProtectionScope.CurrentUser)
-                    : ProtectedData.Unprotect(item, null, DataProtectionScope.CurrentUser);
-                Console.Out.Write(Convert.ToBase64String(done));
+                byte[] output = args[0] == "--vault-protect"
+                    ? ProtectedData.Protect(input, null, DataProtectionScope.CurrentUser)
+                    : ProtectedData.Unprotect(input, null, DataProtectionScope.CurrentUser);
+                Console.Out.Write(Convert.ToBase64String(output));
                 return 0;
             }
             if (args.Length > 0 && args[0] == "--worker")
@@ -554,10 +554,10 @@ internal static class SoloDesktop
             if (hub.IsDisposed) return;
             // Only folder, verbose and cloudKey changes notify the hub. Changes to url, key or
             // demo update Current silently.
-            bool relationship = item.folder != Current.folder ||
+            bool notify = item.folder != Current.folder ||
                 item.verbose != Current.verbose || item.cloudKey != Current.cloudKey;
             Current = item;
-            if (relationship) changed();
+            if (notify) changed();
         }
         catch { }
         finally { polling = false; }
