@@ -60,7 +60,7 @@ internal class StartupToggle : CheckBox
       graphics.DrawLine(track, 10f, trackY, 30f, trackY);
     }
     using (SolidBrush knob = new SolidBrush(Color.FromArgb(7, 11, 18)))
-      graphics.FillEllipse(knob, (float)(Checked ? 24 : 4), trackY - 6f, 12f, 12f);
+      graphics.FillEllipse(knob, Checked ? 24f : 4f, trackY - 6f, 12f, 12f);
     using (Font titleFont = new Font("Segoe UI", 13f, FontStyle.Regular, GraphicsUnit.Pixel))
     using (SolidBrush text = new SolidBrush(ForeColor))
       graphics.DrawString(Caption, titleFont, text, 52f, SingleLine ? 4f : 3f);
@@ -103,7 +103,7 @@ internal class UploaderSettings
   }
   private class LegacyStored { public string protectedKey; }
   private class Credential { public string url, protectedKey; public int version = 1; }
-  public String Url = "https://edfa.example";
+  public String Url = HostedOrigin;
   public String ApiKey = "";
   public String JournalPath = "";
   public Boolean VerboseLogging;
@@ -208,10 +208,10 @@ internal class UploaderSettings
         JavaScriptSerializer serializer = new JavaScriptSerializer();
         Stored stored = serializer.Deserialize<Stored>(text);
         if (stored == null || (stored.version != 1 && stored.version != 2)) throw new Exception();
-        String legacyProtected = "";
+        String protectedKey = "";
         // Version 1 keeps the protected key inline. Version 2 keeps it in a separate credential
         // file under CredentialRoot.
-        if (stored.version == 1) legacyProtected = serializer.Deserialize<LegacyStored>(text).protectedKey;
+        if (stored.version == 1) protectedKey = serializer.Deserialize<LegacyStored>(text).protectedKey;
         else if (!String.IsNullOrEmpty(stored.credentialId))
         {
           Credential credential = serializer.Deserialize<Credential>(File.ReadAllText(CredentialPath(path, stored.credentialId)));
@@ -219,9 +219,9 @@ internal class UploaderSettings
           // treated as unreadable.
           if (credential == null || credential.version != 1 || credential.url != stored.url || String.IsNullOrEmpty(credential.protectedKey))
             throw new Exception();
-          legacyProtected = credential.protectedKey;
+          protectedKey = credential.protectedKey;
         }
-        String key = String.IsNullOrEmpty(legacyProtected) ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(legacyProtected), null, DataProtectionScope.CurrentUser));
+        String key = String.IsNullOrEmpty(protectedKey) ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedKey), null, DataProtectionScope.CurrentUser));
         UploaderSettings parsed = new UploaderSettings {
           Url = MigrateOrigin(stored.url ?? HostedOrigin), ApiKey = key, JournalPath = stored.journalPath ?? "", VerboseLogging = stored.verboseLogging };
         // A version 1 file, or one whose url was migrated or missing, is rewritten at once in
@@ -331,8 +331,7 @@ internal class SettingsDialog : Form
     verbose.Checked = settings.VerboseLogging; verbose.SetBounds(24, 316, 572, 28); Controls.Add(verbose);
     AddLabel("Daily diagnostic files in logs beside the client. Off by default.", 24, 346, 572, 24, Color.FromArgb(125, 139, 161));
     error.ForeColor = Color.FromArgb(244, 211, 94); error.SetBounds(24, 378, 572, 52); Controls.Add(error);
-    Button button = Button("Cancel", 332, 454, 100, delegate { DialogResult = DialogResult.Cancel; Close(); });
-    CancelButton = button;
+    CancelButton = Button("Cancel", 332, 454, 100, delegate { DialogResult = DialogResult.Cancel; Close(); });
     // "&&" shows a literal ampersand instead of marking a mnemonic.
     Button save = Button("Save && connect", 448, 454, 148, delegate { SaveSettings(); });
     save.BackColor = Color.FromArgb(255, 138, 31);
