@@ -114,12 +114,12 @@ class OverlayModel {
     internal void Departure() {
         OverlayCommander c = Current;
         if (c == null) return;
-        string sample = c.sample != null && c.sample.count > 0 && c.sample.count < 3 ? c.sample.name + " " + c.sample.count + "/3 samples unfinished. " : "";
+        string message = c.sample != null && c.sample.count > 0 && c.sample.count < 3 ? c.sample.name + " " + c.sample.count + "/3 samples unfinished. " : "";
         // Remaining targets come from the matching summary if available. Otherwise they are bodies
         // with unfinished bio signals, or unmapped bodies worth at least 500000.
         int targets = SummaryMatches ? OverlayJson.Rows(OverlayJson.Get(Summary, "targets")).Count() : Bodies.Count(b => b.bio > CompletedOn(b) || (!b.mapped && b.mapValue >= 500000));
-        if (targets > 0) sample += targets + " survey targets remain.";
-        if (sample.Length > 0) Alert(sample);
+        if (targets > 0) message += targets + " survey targets remain.";
+        if (message.Length > 0) Alert(message);
     }
     internal void SetStatus(Dictionary<string, object> s) {
         // Read the charging state before replacing the flags, so Departure fires only on the
@@ -462,14 +462,14 @@ class OverlayModel {
         int id = (int)OverlayJson.Num(e, kind == "ScanOrganic" ? "Body" : "BodyID", -1);
         // Bodies are keyed as "address:id", so the same body id in another system is a separate
         // entry. CompletedOn and BookmarkBio build their prefixes from this same shape.
-        string gk = addr + ":" + id;
+        string bodyKey = addr + ":" + id;
         if (id >= 0 && new[] { "Scan", "SAAScanComplete", "SAASignalsFound", "FSSBodySignals", "ScanOrganic", "CodexEntry" }.Contains(kind)) {
             // A new body's order is the count at insertion, which keeps the discovery order for
             // display.
-            OverlayBody b; if (!c.bodies.TryGetValue(gk, out b)) c.bodies[gk] = b = new OverlayBody { id = id, address = addr, order = c.bodies.Count };
+            OverlayBody b; if (!c.bodies.TryGetValue(bodyKey, out b)) c.bodies[bodyKey] = b = new OverlayBody { id = id, address = addr, order = c.bodies.Count };
             if (OverlayJson.Get(e, "BodyName") != null) b.name = OverlayJson.Str(e, "BodyName", "");
         }
-        if (kind == "Scan" && c.bodies.ContainsKey(gk)) { OverlayBody b = c.bodies[gk]; double old = b.mapped ? b.mapValue : b.scanValue; bool firstScan = !b.scanned;
+        if (kind == "Scan" && c.bodies.ContainsKey(bodyKey)) { OverlayBody b = c.bodies[bodyKey]; double old = b.mapped ? b.mapValue : b.scanValue; bool firstScan = !b.scanned;
             b.type = OverlayJson.Str(e, "PlanetClass", OverlayJson.Str(e, "StarType", "")); b.scanned = true;
             b.landable = OverlayJson.Bool(e, "Landable"); b.distance = OverlayJson.Num(e, "DistanceFromArrivalLS", -1);
             // SurfaceGravity is converted to g. A missing field defaults to -9.80665, so it reads
@@ -482,19 +482,19 @@ class OverlayModel {
             // earlier estimate, so replayed or repeated scans do not count twice.
             if (live && firstScan) c.collectedExploration += Math.Max(0, (b.mapped ? b.mapValue : b.scanValue) - old);
         }
-        if (kind == "SAAScanComplete" && c.bodies.ContainsKey(gk)) { OverlayBody b = c.bodies[gk];
+        if (kind == "SAAScanComplete" && c.bodies.ContainsKey(bodyKey)) { OverlayBody b = c.bodies[bodyKey];
             if (!b.mapped) { b.efficient = OverlayJson.Get(e, "ProbesUsed") != null && OverlayJson.Get(e, "EfficiencyTarget") != null &&
                 OverlayJson.Num(e, "ProbesUsed") <= OverlayJson.Num(e, "EfficiencyTarget"); if (!b.efficient) b.mapValue = Math.Floor(b.mapValue / 1.25); }
             // Only the gain from scan value to map value is added, and only once, because mapped
             // is set right after.
             if (live && !b.mapped) c.collectedExploration += Math.Max(0, b.mapValue - b.scanValue);
             b.mapped = true; }
-        if ((kind == "SAASignalsFound" || kind == "FSSBodySignals") && c.bodies.ContainsKey(gk)) { OverlayBody b = c.bodies[gk];
+        if ((kind == "SAASignalsFound" || kind == "FSSBodySignals") && c.bodies.ContainsKey(bodyKey)) { OverlayBody b = c.bodies[bodyKey];
             foreach (Dictionary<string, object> signal in OverlayJson.Rows(OverlayJson.Get(e, "Signals"))) { string t = OverlayJson.Str(signal, "Type", ""); if (t.Contains("Biological")) b.bio = (int)OverlayJson.Num(signal, "Count"); if (t.Contains("Geological")) b.geo = (int)OverlayJson.Num(signal, "Count"); } }
-        if (kind == "CodexEntry") BookmarkBio(e, c.bodies.ContainsKey(gk) ? c.bodies[gk] : null, live);
-        if (kind == "ScanOrganic" && c.bodies.ContainsKey(gk)) { OverlayBody b = c.bodies[gk];
+        if (kind == "CodexEntry") BookmarkBio(e, c.bodies.ContainsKey(bodyKey) ? c.bodies[bodyKey] : null, live);
+        if (kind == "ScanOrganic" && c.bodies.ContainsKey(bodyKey)) { OverlayBody b = c.bodies[bodyKey];
             if (b.name.Length == 0 && live && Position != null && Position.address == addr) b.name = Position.body;
-            string speciesToken = OverlayJson.Str(e, "Species", ""), stage = OverlayJson.Str(e, "ScanType", ""), ck = gk + ":" + speciesToken,
+            string speciesToken = OverlayJson.Str(e, "Species", ""), stage = OverlayJson.Str(e, "ScanType", ""), completedKey = bodyKey + ":" + speciesToken,
                 genus; Dictionary<string, object> row;
             // The catalogue row is looked up by variant first. If that fails, any row whose token
             // starts with the species token and "_" is used.
@@ -502,13 +502,13 @@ class OverlayModel {
             if (row == null) row = species.FirstOrDefault(x => x.Key.StartsWith(OverlayJson.Token(speciesToken) + "_")).Value;
             row = row ?? new Dictionary<string, object>();
             genus = OverlayJson.Str(row, "genus", OverlayJson.Str(e, "Genus_Localised"));
-            string amount = OverlayJson.Str(row, "species", OverlayJson.Str(e, "Species_Localised", speciesToken));
+            string speciesName = OverlayJson.Str(row, "species", OverlayJson.Str(e, "Species_Localised", speciesToken));
             double minimum; Minimums.TryGetValue(genus, out minimum);
             // A scan continues the current sample only on the same system, body and species token.
             // Otherwise a new sample starts even if the stage is not Log.
             bool sameSample = c.sample != null && c.sample.address == addr && c.sample.body == b.name && c.sample.species == speciesToken;
             if (stage == "Log" || !sameSample) c.sample = new OverlaySample { address = addr, body = b.name, species = speciesToken,
-                name = amount, genus = genus, minimum = minimum, reward = OverlayJson.Num(row, "reward") }; // new scan type starts again
+                name = speciesName, genus = genus, minimum = minimum, reward = OverlayJson.Num(row, "reward") }; // new scan type starts again
             // Stages map to a progress count: Log is 1, Sample is 2 and Analyse is 3. Any unknown
             // stage is treated as 1.
             OverlaySample sample = c.sample; sample.count = stage == "Analyse" ? 3 : stage == "Sample" ? 2 : 1;
@@ -525,8 +525,8 @@ class OverlayModel {
             { p.pending = false; if (c.trackedPin == p.id) c.trackedPin = ""; }
             // The completed key is "address:id:speciesToken", so each species on a body rewards
             // and alerts at most once.
-            if (stage == "Analyse" && !c.completed.ContainsKey(ck)) { c.completed[ck] = true; if (live) {
-                c.collectedBio += sample.reward; c.samplesCompleted++; Alert(amount + " complete. Three samples collected."); Pin(amount, "bio"); } }
+            if (stage == "Analyse" && !c.completed.ContainsKey(completedKey)) { c.completed[completedKey] = true; if (live) {
+                c.collectedBio += sample.reward; c.samplesCompleted++; Alert(speciesName + " complete. Three samples collected."); Pin(speciesName, "bio"); } }
         }
     }
     internal static double PlanetEstimate(Dictionary<string, object> e, bool mapped, bool efficient, bool odyssey) {
