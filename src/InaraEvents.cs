@@ -40,16 +40,16 @@ internal static class InaraEvents
         {
             result.Add(D("eventName",evt,"eventTimestamp",timestamp,"eventData",data));
         };
-        if(name=="LoadGame"&&e.ContainsKey("Credits")) add("setCommanderCredits", (object)D("commanderCredits",V(e,"Credits"),"commanderLoan",V(e,"Loan")));
+        if(name=="LoadGame"&&e.ContainsKey("Credits")) add("setCommanderCredits", D("commanderCredits",V(e,"Credits"),"commanderLoan",V(e,"Loan")));
         // The whole event is forwarded as the statistics payload, minus the two envelope keys.
-        if(name=="Statistics"){var s=new Dictionary<string,object>(e);s.Remove("event");s.Remove("timestamp");add("setCommanderGameStatistics", (object)s);}
+        if(name=="Statistics"){var s=new Dictionary<string,object>(e);s.Remove("event");s.Remove("timestamp");add("setCommanderGameStatistics", s);}
         if((name=="Rank"||name=="Promotion"||name=="Progress")&&new[]{"Combat","Trade","Explore","CQC","Soldier","Exobiologist","Federation","Empire"}.Any(e.ContainsKey))
         {
             var ranks=new List<object>();
             // Progress events report percentages, so they are divided by 100 into a fraction (50
             // becomes 0.5). Rank and Promotion events pass the raw rank value through unchanged.
-            foreach(var k in new[]{"Combat","Trade","Explore","CQC","Soldier","Exobiologist","Federation","Empire"})if(e.ContainsKey(k))ranks.Add(name=="Progress"?(object)D("rankName",k.ToLowerInvariant(),"rankProgress",DirectSyncWorker.Num(e[k])/100):D("rankName",k.ToLowerInvariant(),"rankValue",e[k]));
-            if(ranks.Count>0)add("setCommanderRankPilot", (object)ranks);
+            foreach(var k in new[]{"Combat","Trade","Explore","CQC","Soldier","Exobiologist","Federation","Empire"})if(e.ContainsKey(k))ranks.Add(name=="Progress"?D("rankName",k.ToLowerInvariant(),"rankProgress",DirectSyncWorker.Num(e[k])/100):D("rankName",k.ToLowerInvariant(),"rankValue",e[k]));
+            if(ranks.Count>0)add("setCommanderRankPilot", ranks);
         }
         if(name=="EngineerProgress")
         {
@@ -58,11 +58,11 @@ internal static class InaraEvents
             // top level, so the event itself is used as the only row.
             foreach(var row in e.ContainsKey("Engineers")?Rows(e["Engineers"]):new[]{e})
                 if(S(row,"Engineer")!=""){var d=D("engineerName",S(row,"Engineer"));Copy(d,row,"Rank","rankValue");var stage=S(row,"Progress");if(new[]{"Invited","Acquainted","Unlocked","Barred"}.Contains(stage))d["rankStage"]=stage;if(d.Count>1)engineers.Add(d);}
-            if(engineers.Count>0)add("setCommanderRankEngineer", (object)engineers);
+            if(engineers.Count>0)add("setCommanderRankEngineer", engineers);
         }
         if(name=="Reputation")
             foreach(var n in new[]{"Federation","Empire","Alliance","Independent"})
-                if(e.ContainsKey(n))add("setCommanderReputationMajorFaction", (object)D("majorfactionName",n.ToLowerInvariant(),"majorfactionReputation",DirectSyncWorker.Num(e[n])/100));
+                if(e.ContainsKey(n))add("setCommanderReputationMajorFaction", D("majorfactionName",n.ToLowerInvariant(),"majorfactionReputation",DirectSyncWorker.Num(e[n])/100));
         if(name=="Loadout"||name=="SetUserShipName"||name=="LoadGame"||name=="ShipyardSwap"||name=="ShipyardNew")
         {
             // Ship identity comes from the Context rather than the event, so it relies on the
@@ -88,17 +88,17 @@ internal static class InaraEvents
                     }
                     // The loadout is keyed by the same Context ship type and id as the ship record
                     // sent just before it.
-                    add("setCommanderShipLoadout", (object)D("shipType",c.ship,"shipGameID",c.shipId,"shipLoadout",modules));
+                    add("setCommanderShipLoadout", D("shipType",c.ship,"shipGameID",c.shipId,"shipLoadout",modules));
                 }
             }
             // A swap or purchase that stores the old ship records that ship at the current system
             // and station, and this happens even when the current ship is not a real ship.
-            if(e.ContainsKey("StoreOldShip")&&e.ContainsKey("StoreShipID")) add("setCommanderShip", (object)D("shipType",V(e,"StoreOldShip"),"shipGameID",V(e,"StoreShipID"),"starsystemName",c.system,"stationName",c.station));
+            if(e.ContainsKey("StoreOldShip")&&e.ContainsKey("StoreShipID")) add("setCommanderShip", D("shipType",V(e,"StoreOldShip"),"shipGameID",V(e,"StoreShipID"),"starsystemName",c.system,"stationName",c.station));
         }
         // The else branch catches other events that sell the previous ship during a purchase. A
         // ShipyardSell event that has a SellShipID never reaches it.
-        if(name=="ShipyardSell"&&e.ContainsKey("SellShipID")) add("delCommanderShip", (object)D("shipType",V(e,"ShipType"),"shipGameID",V(e,"SellShipID")));
-        else if(e.ContainsKey("SellOldShip")&&e.ContainsKey("SellShipID")) add("delCommanderShip", (object)D("shipType",V(e,"SellOldShip"),"shipGameID",V(e,"SellShipID")));
+        if(name=="ShipyardSell"&&e.ContainsKey("SellShipID")) add("delCommanderShip", D("shipType",V(e,"ShipType"),"shipGameID",V(e,"SellShipID")));
+        else if(e.ContainsKey("SellOldShip")&&e.ContainsKey("SellShipID")) add("delCommanderShip", D("shipType",V(e,"SellOldShip"),"shipGameID",V(e,"SellShipID")));
         // Remote ships carry their own StarSystem; ships without one are taken to be docked here,
         // so the current system and station fill in for them.
         if(name=="StoredShips")foreach(var s in Rows(V(e,"ShipsHere")).Concat(Rows(V(e,"ShipsRemote"))))if(s.ContainsKey("ShipID")&&s.ContainsKey("ShipType")){var d=D("shipType",V(s,"ShipType"),"shipGameID",V(s,"ShipID"));Copy(d,s,"Name","shipName","StarSystem","starsystemName","ShipMarketID","marketID","Hot","isHot");if(!s.ContainsKey("StarSystem")){d["starsystemName"]=c.system;d["stationName"]=c.station;}add("setCommanderShip",d);}
