@@ -51,11 +51,11 @@ internal static class EddnEvents {
   // otherwise it must match the tracked address before context values may fill gaps.
   bool sameSystem=!message.ContainsKey("SystemAddress")||S(message,"SystemAddress")==Convert.ToString(c.systemAddress);
   if(!message.ContainsKey("SystemAddress")&&c.systemAddress!=null)message["SystemAddress"]=c.systemAddress;
-  var props=O(V(O(V(Schemas(),schema)),"properties"));var msg=O(V(O(V(props,"message")),"properties"));
+  var props=O(V(O(V(Schemas(),schema)),"properties"));var messageProps=O(V(O(V(props,"message")),"properties"));
   // When the schema wants a system name the event lacks, it is taken from context only for the
   // same system; otherwise the event is dropped rather than sent with a wrong name.
-  foreach(string key in new[]{"StarSystem","System","SystemName"}) if(msg.ContainsKey(key)&&!message.ContainsKey(key)){if(!sameSystem||String.IsNullOrEmpty(c.system))return null;message[key]=c.system;}
-  if(msg.ContainsKey("StarPos")&&!message.ContainsKey("StarPos")){if(!sameSystem||c.coordinates==null)return null;message["StarPos"]=c.coordinates;}
+  foreach(string key in new[]{"StarSystem","System","SystemName"}) if(messageProps.ContainsKey(key)&&!message.ContainsKey(key)){if(!sameSystem||String.IsNullOrEmpty(c.system))return null;message[key]=c.system;}
+  if(messageProps.ContainsKey("StarPos")&&!message.ContainsKey("StarPos")){if(!sameSystem||c.coordinates==null)return null;message["StarPos"]=c.coordinates;}
   // This schema expects the signal under a signals array, so the signal fields move into one
   // element and are removed from the top level.
   if(kind=="FSSSignalDiscovered"){var info=new Dictionary<string, object>(source);info.Remove("event");message["signals"]=new[]{info};foreach(string key in new[]{"SignalName","SignalType","IsStation","USSType","SpawningState","SpawningFaction","TimeRemaining"})message.Remove(key);}
