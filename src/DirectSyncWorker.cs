@@ -93,9 +93,9 @@ internal sealed class DirectSyncWorker : IDisposable {
             hasConfiguration = true;
             desired = preference;
             commander = name ?? "";
-            configurationKey = jsonForKey(preference) + "|" + commander;
+            configurationKey = PreferenceKey(preference) + "|" + commander;
         } }
-    static string jsonForKey(ThirdPartySync.Preference p) {
+    static string PreferenceKey(ThirdPartySync.Preference p) {
         return p.revision + "|" + p.enabled + "|" + p.since + "|" + p.apiKey + "|" + p.commanderName + "|" + p.historyId + "|" + p.station + "|" + p.exploration;
     }
     internal Dictionary<string, object> Report() { lock (gate) return new Dictionary<string, object>(report); }
@@ -561,16 +561,15 @@ internal sealed class DirectSyncWorker : IDisposable {
         // the game version and context from the first entry.
         var batch = state.queue.TakeWhile(e => service == "canonn" || e.file == first.file).Take(service == "canonn" ? 40 : service == "inara" ? 20 : 100).ToList();
         if (service == "canonn") {
-            var parsed = batch.Where(e => CanonnAllowed(e.journal) && CanonnPayload(e.journal, e.context) != null).ToList();
-            if (parsed.Count != batch.Count) {
+            var allowed = batch.Where(e => CanonnAllowed(e.journal) && CanonnPayload(e.journal, e.context) != null).ToList();
+            if (allowed.Count != batch.Count) {
                 // Entries that no longer pass the current whitelist or can no longer build a
                 // payload are counted as rejected and removed, rather than blocking the queue.
-                foreach (var rejected in batch.Except(parsed).ToList()) { state.queue.Remove(rejected); state.rejected++; }
-                batch = parsed;
+                foreach (var rejected in batch.Except(allowed).ToList()) { state.queue.Remove(rejected); state.rejected++; }
+                batch = allowed;
             }
             if (batch.Count == 0) return;
-            var canonnPayload = batch.Select(e => CanonnPayload(e.journal, e.context)).ToArray();
-            payload = canonnPayload;
+            payload = batch.Select(e => CanonnPayload(e.journal, e.context)).ToArray();
             url = "https://us-central1-canonn-api-236217.cloudfunctions.net/postEvent";
         } else if (service == "edsm") {
             var context = first.context;
