@@ -95,7 +95,7 @@ sealed class OverlayArrivalClient : IDisposable
         // An empty traffic answer is checked against the system endpoint. Found details are
         // serialized again so Parse repeats its id and name checks. An empty object or empty array
         // keeps "unknown", and any other shape becomes "unavailable".
-        if (row.status == "unknown") { try { var y = OverlayJson.New(); string text = await fetch("https://www.edsm.net/api-v1/system?systemName=" + Uri.EscapeDataString(system) + "&showId=1"); object value = y.DeserializeObject(text); var details = OverlayJson.Obj(value); if (details.Count > 0) row = Parse(OverlayJson.New().Serialize(details), system, address); else if (!(value is Dictionary<string, object>) && (!(value is object[]) || ((object[])value).Length > 0)) row.status = "unavailable"; } catch { row.status = "unavailable"; } }
+        if (row.status == "unknown") { try { var serializer = OverlayJson.New(); string text = await fetch("https://www.edsm.net/api-v1/system?systemName=" + Uri.EscapeDataString(system) + "&showId=1"); object value = serializer.DeserializeObject(text); var details = OverlayJson.Obj(value); if (details.Count > 0) row = Parse(OverlayJson.New().Serialize(details), system, address); else if (!(value is Dictionary<string, object>) && (!(value is object[]) || ((object[])value).Length > 0)) row.status = "unavailable"; } catch { row.status = "unavailable"; } }
         // At 256 entries the entry with the oldest checkedAt is evicted before the new one is
         // stored.
         if (cache.Count >= 256) cache.Remove(cache.OrderBy(p => p.Value.checkedAt).First().Key); cache[key] = row; return row;
