@@ -315,8 +315,8 @@ internal sealed class OverlayPanel : Form
     private void DrawRoute(Graphics g, OverlayModel m, OverlayCommander c)
     {
         OverlayRoute route = new OverlayRoute(m);
-        int currentStop = route.next;
-        Dictionary<string, object> nextRow = currentStop >= 0 ? route.rows[currentStop] : null;
+        int nextStop = route.next;
+        Dictionary<string, object> nextRow = nextStop >= 0 ? route.rows[nextStop] : null;
         string destination = nextRow == null ? m.NextSystem : OverlayJson.Str(nextRow, "StarSystem", "");
         string star = nextRow == null ? m.NextStar : OverlayJson.Str(nextRow, "StarClass", "");
         if (ShowJump)
@@ -328,8 +328,8 @@ internal sealed class OverlayPanel : Form
         // refers to the current system.
         TextLine(g, destination.Length == 0 ? c.system + " · no plotted route" : (ShowJump && owner.JumpInfo.Data.address == c.address ? "Here: " : "Next: ") + destination + "  [" + star + "]" + (star.Length == 0 ? " · unknown class" : OverlayRoute.Scoopable(star) ? " · scoopable" : " · non-scoopable"), 5f, Cyan, 10, true);
         string details = nextRow == null ? (ShowJump && owner.JumpInfo.Data.address == c.address ? "Arrived · no next plotted jump" : destination.Length > 0 ? "Target outside plotted route" : "") :
-            (currentStop + " / " + (route.rows.Count - 1) + " · " + (route.rows.Count - currentStop) + " jumps left");
-        if (nextRow != null && route.measured) details += " · next " + route.distances[currentStop].ToString("N1") + " LY · " + route.total.ToString("N0") + " LY total";
+            (nextStop + " / " + (route.rows.Count - 1) + " · " + (route.rows.Count - nextStop) + " jumps left");
+        if (nextRow != null && route.measured) details += " · next " + route.distances[nextStop].ToString("N1") + " LY · " + route.total.ToString("N0") + " LY total";
         if (nextRow != null && !route.measured) details += " · distance unavailable";
         TextLine(g, details, 24f, Muted, 8f);
         // The bar and the class strip both start 51 or 43 px down, moved another 16 px when the
@@ -337,7 +337,7 @@ internal sealed class OverlayPanel : Form
         if (nextRow != null && owner.Preferences.routeStyle == "Whole journey bars") DrawJourney(g, route, c.maxJump, 51 + (ShowJump ? 16 : 0));
         else if (nextRow != null)
         {
-            string detailText = string.Join(" → ", route.rows.Skip(currentStop).Select(r => OverlayJson.Str(r, "StarClass", "") == "N" ? "N ★" : OverlayJson.Str(r, "StarClass", "?")));
+            string detailText = string.Join(" → ", route.rows.Skip(nextStop).Select(r => OverlayJson.Str(r, "StarClass", "") == "N" ? "N ★" : OverlayJson.Str(r, "StarClass", "?")));
             TextLine(g, detailText, 43 + (ShowJump ? 16 : 0), Amber, 9f);
         }
         if (ShowJump)
@@ -513,8 +513,8 @@ internal sealed class OverlayPanel : Form
         {
             // Bookmark lines read m.Position directly, so bookmarks depend on a current position
             // being present.
-            double points = SurfaceMath.Distance(m.Position, pin, m.Position.radius);
-            lines.Add("Return: " + pin.label + " · " + N(points) + " m · " + N(SurfaceMath.Bearing(m.Position, pin)) + "°");
+            double distance = SurfaceMath.Distance(m.Position, pin, m.Position.radius);
+            lines.Add("Return: " + pin.label + " · " + N(distance) + " m · " + N(SurfaceMath.Bearing(m.Position, pin)) + "°");
         }
         if (m.InSrv && c.rawKnown) lines.Add(m.Supplies());
         return lines;
@@ -626,33 +626,33 @@ internal sealed class OverlayPanel : Form
         if (trail.Length > 1) using (Pen line = new Pen(Color.FromArgb(78,120,134))) g.DrawLines(line, trail);
         foreach (SurfacePoint marker in m.BioMarkers())
         {
-            double mininumRadius = m.BioMinimum(marker);
+            double minimumRadius = m.BioMinimum(marker);
             // Markers without a known minimum spacing get no ring.
-            if (mininumRadius <= 0) continue;
+            if (minimumRadius <= 0) continue;
             PointF p = project(marker);
-            float ring = (float)(mininumRadius / range * radius);
-            using (Pen minimum = new Pen(m.ActiveBioMarker(marker) ? SurfaceMath.Distance(pos, marker, pos.radius) >= mininumRadius ? Color.LightGreen : Amber : Color.FromArgb(155,163,168),1.25f))
+            float ring = (float)(minimumRadius / range * radius);
+            using (Pen minimum = new Pen(m.ActiveBioMarker(marker) ? SurfaceMath.Distance(pos, marker, pos.radius) >= minimumRadius ? Color.LightGreen : Amber : Color.FromArgb(155,163,168),1.25f))
                 g.DrawEllipse(minimum, p.X - ring, p.Y - ring, ring * 2, ring * 2);
         }
-        var body = c.sample;
-        if (body != null && body.address == pos.address && body.body == pos.body && body.count < 3)
+        var sample = c.sample;
+        if (sample != null && sample.address == pos.address && sample.body == pos.body && sample.count < 3)
         {
             int index = 0;
-            foreach (var point in body.points)
+            foreach (var point in sample.points)
             {
                 // index counts null points as well, so the numbers match each point's position in
                 // the sample list.
-                index++; if (point == null || body.minimum <= 0) continue;
-                PointF p = project(point); float ring = (float)(body.minimum / range * radius);
-                using (Pen minimum = new Pen(SurfaceMath.Distance(pos,point,pos.radius) >= body.minimum ? Color.LightGreen : Amber,2)) g.DrawEllipse(minimum,p.X-ring,p.Y-ring,ring*2,ring*2);
+                index++; if (point == null || sample.minimum <= 0) continue;
+                PointF p = project(point); float ring = (float)(sample.minimum / range * radius);
+                using (Pen minimum = new Pen(SurfaceMath.Distance(pos,point,pos.radius) >= sample.minimum ? Color.LightGreen : Amber,2)) g.DrawEllipse(minimum,p.X-ring,p.Y-ring,ring*2,ring*2);
                 using (SolidBrush brush = new SolidBrush(Cyan)) g.DrawString(index.ToString(),Font,brush,p);
             }
         }
-        var anomalies = new List<SurfacePoint>();
-        anomalies.AddRange(m.VehicleMarkers());
-        anomalies.AddRange(c.pins.Where(p => p.pending || owner.Preferences.pinFilter == "all" || p.kind == owner.Preferences.pinFilter));
+        var markers = new List<SurfacePoint>();
+        markers.AddRange(m.VehicleMarkers());
+        markers.AddRange(c.pins.Where(p => p.pending || owner.Preferences.pinFilter == "all" || p.kind == owner.Preferences.pinFilter));
         var labelBoxes = new List<RectangleF>();
-        foreach (var marker in anomalies.Where(p => (p.address == pos.address && p.body == pos.body)))
+        foreach (var marker in markers.Where(p => (p.address == pos.address && p.body == pos.body)))
         {
             { PointF p = project(marker);
               bool vehicle = marker.kind == "ship" || marker.kind == "srv";
@@ -681,7 +681,7 @@ internal sealed class OverlayPanel : Form
         TextLine(g, (owner.Preferences.northUp ? "North up" : "Heading up") + " · " + N(range) + " m · " + N(pos.heading) + "°", 4, Cyan, 9);
         // Priority for the footer: first bio bookmark, then the tracked pin, then the nearest
         // unnamed or pending pin on this body.
-        SurfacePoint nearest = m.BioBookmarks().FirstOrDefault() ?? anomalies.FirstOrDefault(p => p.id == c.trackedPin && p.address == pos.address && p.body == pos.body) ?? anomalies.Where(p => p.address == pos.address && p.body == pos.body && (p.species.Length == 0 || p.pending)).OrderBy(p => SurfaceMath.Distance(pos, p, pos.radius)).FirstOrDefault();
+        SurfacePoint nearest = m.BioBookmarks().FirstOrDefault() ?? markers.FirstOrDefault(p => p.id == c.trackedPin && p.address == pos.address && p.body == pos.body) ?? markers.Where(p => p.address == pos.address && p.body == pos.body && (p.species.Length == 0 || p.pending)).OrderBy(p => SurfaceMath.Distance(pos, p, pos.radius)).FirstOrDefault();
         string note = m.RadarSampleNotice(range); TextLine(g,note.Length>0?note:nearest==null?"Observed positions · no terrain":nearest.label+" · "+N(SurfaceMath.Distance(pos,nearest,pos.radius))+" m · "+N(SurfaceMath.Bearing(pos,nearest))+"°",Height-21,Amber,8);
     }
 }
