@@ -373,15 +373,15 @@ internal sealed class OverlaySettings : Form {
   private void BuildAppearance() {
     Intro("Appearance & layout", "Appearance & layout",
       "Tune the look, then preview the panels in their actual positions.");
-    var seen = Block("Appearance & layout", 126);
-    Number(seen, "Panel opacity (%)", "overlay-opacity", 16, 14, 200, 25m, 100m,
+    var appearance = Block("Appearance & layout", 126);
+    Number(appearance, "Panel opacity (%)", "overlay-opacity", 16, 14, 200, 25m, 100m,
       (decimal)(owner.Preferences.opacity * 100.0),
       delegate(decimal value) { owner.Preferences.opacity = (double)value / 100.0; });
-    Choice(seen, "Route display", "route-style", 250, 14, 385,
+    Choice(appearance, "Route display", "route-style", 250, 14, 385,
       new [] { "Whole journey bars", "Star class letters" },
       new [] { "Whole journey bars", "Star class letters" }, owner.Preferences.routeStyle,
       delegate(string value) { owner.Preferences.routeStyle = value; });
-    TextAt(seen, "Journey bars: tall = scoopable, short = non-scoopable. Cyan = next jump; blue = extended range. Unknown distances use equal spacing.",
+    TextAt(appearance, "Journey bars: tall = scoopable, short = non-scoopable. Cyan = next jump; blue = extended range. Unknown distances use equal spacing.",
       16, 78, 620, 40, false, Muted, 9f);
     var radar = Block("Appearance & layout", 108);
     Number(radar, "Radar range (metres)", "radar-range", 16, 14, 200, 100m, 20000m,
